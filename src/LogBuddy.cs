@@ -59,12 +59,12 @@ namespace LogBuddy
         // Skripte für die einzelnen Diagnose-Optionen
         private readonly string[] scriptPaths = new string[]
         {
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources\\LoggingScripte\\Aktivieren-CTI_Telefonie_Probleme.ps1"),
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources\\LoggingScripte\\Aktivieren-SIP_Telefonie_Probleme.ps1"),
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources\\LoggingScripte\\Aktivieren-TeamDesk-Probleme.ps1"),
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources\\LoggingScripte\\Aktivieren-Journal_Probleme.ps1"),
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources\\LoggingScripte\\Aktivieren-Präsenz_Probleme.ps1"),
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources\\LoggingScripte\\Aktivieren-Client_Verbindungs_Probleme.ps1")
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "LoggingScripte", "Aktivieren-CTI_Telefonie_Probleme.ps1"),
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "LoggingScripte", "Aktivieren-SIP_Telefonie_Probleme.ps1"),
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "LoggingScripte", "Aktivieren-TeamDesk-Probleme.ps1"),
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "LoggingScripte", "Aktivieren-Journal_Probleme.ps1"),
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "LoggingScripte", "Aktivieren-Präsenz_Probleme.ps1"),
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "LoggingScripte", "Aktivieren-Client_Verbindungs_Probleme.ps1")
         };
 
         // Enum to track the state of the collect button
@@ -786,7 +786,7 @@ namespace LogBuddy
                 var result = new LogCollectResult();
                 var debugLines = result.AggregatedDebugMessages;
 
-                string scriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources\\LoggingScripte\\get-wapasoko.ps1");
+                string scriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "LoggingScripte", "get-wapasoko.ps1");
                 string tempDirectory = "C:\\temp";
                 // This path must stay identical to the one buttonSendToFtpBuddy_Click passes to
                 // the upload helper. Each run overwrites the previous archive.
@@ -1040,7 +1040,7 @@ namespace LogBuddy
 
         private void buttonSendToFtpBuddy_Click(object sender, EventArgs e)
         {
-            string fileToSend = @"C:\temp\CollectedLogs.zip";
+            string fileToSend = Path.Combine("C:\\temp", "CollectedLogs.zip");
             if (File.Exists(fileToSend))
             {
                 // The registry value must hold the full path to the helper's executable, not its

@@ -1,0 +1,13 @@
+# Schaltet das Diagnose-Logging für Client-Verbindungen ein ("Aktiv") oder aus ("Aus")
+param([string]$Status)
+
+# Zugangsdaten aus der Anmeldung von LogBuddy (die Platzhalter ersetzt LogBuddy vor dem Start)
+$passwort = ConvertTo-SecureString '##XPPASS##' -AsPlainText -Force
+$anmeldung = New-Object System.Management.Automation.PSCredential('##XPUSER##', $passwort)
+
+$wert = if ($Status -eq 'Aktiv') { 1 } else { 0 }
+Invoke-Command -ComputerName localhost -Credential $anmeldung -ArgumentList $wert -ScriptBlock {
+    param($wert)
+    Set-ItemProperty -Path 'HKLM:\SOFTWARE\CALBEREL' -Name 'DiagnoseClientVerbindung' -Value $wert -Type DWord
+}
+Write-Output "Client-Verbindungen Logging: $Status"
