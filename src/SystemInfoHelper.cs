@@ -37,9 +37,10 @@ namespace LogBuddy
                 lines.AddRange(productValues);
 
                 // Dienste, deren Programm in einem CALBEREL-Ordner liegt: Name, ImagePath, Dienstekonto
-                var services = new List<(string Name, string ImagePath, string Account)>();
+                List<(string Name, string ImagePath, string Account)> services = null;
                 using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services"))
                 {
+                    if (key != null) services = new List<(string Name, string ImagePath, string Account)>();
                     foreach (string name in key?.GetSubKeyNames() ?? new string[0])
                         using (var service = key.OpenSubKey(name))
                         {
@@ -48,7 +49,7 @@ namespace LogBuddy
                                 services.Add((name, imagePath, service.GetValue("ObjectName") as string));
                         }
                 }
-                lines.Add("Telefonie lokal: " + YesNo(services.Any(s => s.ImagePath.IndexOf(@"\Telephony\", StringComparison.OrdinalIgnoreCase) >= 0)));
+                lines.Add("Telefonie lokal: " + (services == null ? Unbekannt : YesNo(services.Any(s => s.ImagePath.IndexOf(@"\Telephony\", StringComparison.OrdinalIgnoreCase) >= 0))));
 
                 object productType = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\ProductOptions", "ProductType", null);
                 lines.Add("Domänen Controller: " + (productType == null ? Unbekannt : YesNo("LanmanNT".Equals(productType))));
@@ -74,7 +75,7 @@ namespace LogBuddy
                     return productName == null ? null : $"{productName} (Build {Registry.GetValue(currentVersion, "CurrentBuild", null)})";
                 }));
 
-                lines.Add("Dienstekonto: " + (services.Count == 0 ? "nicht konfiguriert"
+                lines.Add("Dienstekonto: " + (services == null ? Unbekannt : services.Count == 0 ? "nicht konfiguriert"
                     : string.Join(", ", services.Select(s => $"{s.Name}: {s.Account}"))));
 
                 lines.Add("Letzte Windows Updates: " + Read(() =>
