@@ -48,7 +48,7 @@ namespace LogBuddy.Tests
             Pump();
         }
 
-        public static void SetFtpBuddyPath(object value)
+        static void SetFtpBuddyPath(object value)
         {
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\CALBEREL\FTP-Buddy"))
             {
