@@ -1471,6 +1471,8 @@ namespace LogBuddy
 
             tabPageSettings.Controls.Add(infoBtn);
             tabPageSettings.Controls.Add(versionLabel);
+            tabPageSettings.Controls.SetChildIndex(infoBtn, 0);
+            tabPageSettings.Controls.SetChildIndex(versionLabel, 0);
 
             var lblHinweis = new Label
             {

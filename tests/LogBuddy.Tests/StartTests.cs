@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -53,7 +54,9 @@ namespace LogBuddy.Tests
                 Assert.Empty(Harness.All(settings).OfType<TextBox>());
 
                 h.Dialogs.Clear();
-                Harness.All(settings).OfType<Button>().Single(b => b.Text == "Info").PerformClick();
+                var info = Harness.All(settings).OfType<Button>().Single(b => b.Text == "Info");
+                Assert.Same(info, settings.GetChildAtPoint(new Point(info.Left + info.Width / 2, info.Top + info.Height / 2)));
+                info.PerformClick();
                 Harness.Pump();
                 Assert.Contains(h.Dialogs, d => d.Contains("zusätzliche Systeminformationen gesammelt"));
             }
