@@ -113,11 +113,12 @@ namespace LogBuddy
                 {
                     MessageBox.Show("Anmeldung abgebrochen.");
                     this.Close();
+                    return;
                 }
             }
 
-            // Toggle handlers are attached only after the login dialog. Scripts therefore always
-            // run with the credentials chosen here, or with null after a cancel.
+            // Toggle handlers are attached only after a successful login. Scripts therefore always
+            // run with the credentials chosen here.
             for (int i = 0; i < toggleButtons.Length; i++)
             {
                 toggleButtons[i].CheckedChanged += ToggleButton_CheckedChanged;

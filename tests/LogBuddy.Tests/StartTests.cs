@@ -24,9 +24,9 @@ namespace LogBuddy.Tests
         [Fact]
         public void CancelledLoginDisposesTheForm()
         {
-            using (var h = new Harness(cancelLogin: true))
+            using (var h = new Harness(cancelLogin: true, ftpBuddyPath: ""))
             {
-                Assert.Contains(h.Dialogs, d => d.StartsWith("Anmeldung abgebrochen."));
+                Assert.StartsWith("Anmeldung abgebrochen.", Assert.Single(h.Dialogs));
                 Assert.True(h.Form.IsDisposed);
             }
         }
