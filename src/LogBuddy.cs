@@ -92,7 +92,7 @@ namespace LogBuddy
             InitializeComponent();
             Text = "LogBuddy - Beta";
             CheckAdminPrivileges();
-            var iconPath = Path.Combine("Resources", "XPhone-Icon-Log.ico");
+            var iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "XPhone-Icon-Log.ico");
             Icon = new Icon(iconPath);
             // Initialize status picture box & cached visuals
             EnsureStatusPictureBox();
@@ -481,6 +481,7 @@ namespace LogBuddy
                 if (debugEnabled) MessageBox.Show("Skript nicht gefunden: " + scriptPath);
                 return;
             }
+            string tempScriptPath = null;
             try
             {
                 string scriptContent = File.ReadAllText(scriptPath);
@@ -493,8 +494,8 @@ namespace LogBuddy
                 // 1) Try: %USERPROFILE%\Desktop
                 string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                 // Each option writes to its own file name, tempScript_{index}.ps1, so two options
-                // never share a file. The file is removed again after the script exits.
-                string tempScriptPath = Path.Combine(userProfile, $"tempScript_{index}.ps1");
+                // never share a file. The file is removed again after the script exits or fails.
+                tempScriptPath = Path.Combine(userProfile, $"tempScript_{index}.ps1");
 
                 File.WriteAllText(tempScriptPath, scriptContent);
 
@@ -515,8 +516,9 @@ namespace LogBuddy
                 // exits.
                 using (Process process = Process.Start(psi))
                 {
+                    Task<string> errorRead = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
+                    string error = errorRead.Result;
                     process.WaitForExit();
                     if (debugEnabled)
                     {
@@ -530,12 +532,15 @@ namespace LogBuddy
                         }
                     }
                 }
-                File.Delete(tempScriptPath);
             }
             catch (Exception ex)
             {
                 // index is known to be valid at this point, because of the range check above.
                 if (debugEnabled) MessageBox.Show("Fehler bei Option '" + optionLabels[index].Text + "': " + ex.Message);
+            }
+            finally
+            {
+                if (File.Exists(tempScriptPath)) File.Delete(tempScriptPath);
             }
         }
 
@@ -779,9 +784,9 @@ namespace LogBuddy
         // Methode zum eigentlichen Sammelprozess in einem Hintergrund-Task
         private Task<LogCollectResult> CollectLogsCoreAsync()
         {
-            // The whole collection runs on a thread-pool thread. Toggle state on the form is read
-            // and written through Invoke, and the result is handed back to the UI continuation in
-            // RunCollectLogsWithVisualsAsync.
+            // The whole collection runs on a thread-pool thread. Toggles on the form are switched
+            // through Invoke, so their handlers run on the UI thread, and the result is handed back
+            // to the UI continuation in RunCollectLogsWithVisualsAsync.
             return Task.Run(async () =>
             {
                 var result = new LogCollectResult();
@@ -792,6 +797,8 @@ namespace LogBuddy
                 // This path must stay identical to the one buttonSendToFtpBuddy_Click passes to
                 // the upload helper. Each run overwrites the previous archive.
                 string zipFilePath = Path.Combine(tempDirectory, "CollectedLogs.zip");
+                // Holds the credentials; removed in the finally below, also when the script fails.
+                string tempScriptPath = Path.Combine(tempDirectory, "temp_get-wapasoko.ps1");
                 // The Guid makes the staging folder unique per run. A leftover folder from an
                 // earlier, interrupted run can never be mixed into the new zip.
                 string stagingDir = Path.Combine(Path.GetTempPath(), $"LogBuddy_Staging_{Guid.NewGuid():N}");
@@ -867,7 +874,6 @@ namespace LogBuddy
                     string scriptContent = File.ReadAllText(scriptPath);
                     scriptContent = scriptContent.Replace("##XPUSER##", userName);
                     scriptContent = scriptContent.Replace("##XPPASS##", password);
-                    string tempScriptPath = Path.Combine(tempDirectory, "temp_get-wapasoko.ps1");
                     File.WriteAllText(tempScriptPath, scriptContent);
 
                     ProcessStartInfo psi = new ProcessStartInfo
@@ -882,8 +888,9 @@ namespace LogBuddy
 
                     using (Process process = Process.Start(psi))
                     {
+                        Task<string> errorRead = process.StandardError.ReadToEndAsync();
                         string output = process.StandardOutput.ReadToEnd();
-                        string error = process.StandardError.ReadToEnd();
+                        string error = errorRead.Result;
                         process.WaitForExit();
                         if (debugEnabled)
                         {
@@ -892,7 +899,6 @@ namespace LogBuddy
                         }
                     }
 
-                    try { File.Delete(tempScriptPath); } catch { }
                     // This runs after the collection script and before the files are staged.
                     // Switching the diagnostic toggles off here means their logging has been
                     // stopped for the 2100 ms pause before the telephony logs are copied.
@@ -911,10 +917,8 @@ namespace LogBuddy
                         string eventLogFilePath = Path.Combine(stagingDir, "ApplicationEventLog.evtx");
                         try
                         {
-                            // CollectApplicationEventLog catches its own exceptions, including the
-                            // one it throws for a non-zero wevtutil exit code. So this catch does
-                            // not see export failures, and "EventLog gesammelt" is logged even
-                            // when the export failed.
+                            // CollectApplicationEventLog passes export failures on, including a
+                            // non-zero wevtutil exit code, so they are logged here as errors.
                             CollectApplicationEventLog(eventLogFilePath);
                             debugLines.Add("EventLog gesammelt");
                         }
@@ -973,6 +977,7 @@ namespace LogBuddy
                 }
                 finally
                 {
+                    try { File.Delete(tempScriptPath); } catch { }
                     // Staging-Verzeichnis aufräumen
                     try
                     {
@@ -1019,8 +1024,8 @@ namespace LogBuddy
                     process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
-                        // This exception is caught by the method's own catch block below. Callers
-                        // never receive it.
+                        // The catch block below shows this exception (with debug on) and passes
+                        // it on to the caller.
                         throw new Exception("Fehler beim Exportieren des Eventlogs: " + error);
                     }
                 }
@@ -1029,6 +1034,7 @@ namespace LogBuddy
             {
                 if (debugEnabled) MessageBox.Show("Fehler: Das Eventlog konnte nicht am Zielort gespeichert werden.\nDetails: " + ex.Message,
                     "Fehler beim Speichern des Eventlogs", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                throw;
             }
         }
 
@@ -1858,7 +1864,7 @@ namespace LogBuddy
                 if (tb != null && tb.IsChecked)
                 {
                     anyWasActive = true;
-                    tb.IsChecked = false;
+                    this.Invoke(new MethodInvoker(() => tb.IsChecked = false));
                 }
             }
             if (anyWasActive)

@@ -51,6 +51,8 @@ namespace LogBuddy.Tests
                 {
                     var cti = h.Toggle("CTI-Telefonie Probleme");
                     Harness.Click(cti);
+                    bool? switchedOffUiThread = null;
+                    cti.CheckedChanged += (s, e) => switchedOffUiThread = !cti.InvokeRequired;
                     h.Collect();
 
                     Assert.Equal(new[]
@@ -60,6 +62,7 @@ namespace LogBuddy.Tests
                     }, ZipEntries());
                     Assert.Contains("Skript: temp_get-wapasoko.ps1\nStatus: \n" + Harness.FilledScript("get-wapasoko.ps1"), h.PowerShellRuns);
                     Assert.False(cti.IsChecked);
+                    Assert.True(switchedOffUiThread);
                     Assert.EndsWith("Skript: tempScript_0.ps1\nStatus: Aus\n" + Harness.FilledScript("Aktivieren-CTI_Telefonie_Probleme.ps1") + "\n", h.PowerShellRuns);
                     var button = h.Get<Button>("buttonCollectLogs");
                     Assert.True(button.Enabled);
@@ -120,6 +123,20 @@ namespace LogBuddy.Tests
                 Registry.LocalMachine.DeleteSubKeyTree(service, false);
                 if (oldProductType == null) Registry.LocalMachine.OpenSubKey(options.Substring(19), true).DeleteValue("ProductType");
                 else Registry.SetValue(options, "ProductType", oldProductType);
+            }
+        }
+
+        [Fact]
+        public void CollectWithLoudOrMissingPowerShell()
+        {
+            using (var h = new Harness())
+            {
+                // a script that writes much to standard error
+                Harness.WithPowerShell("head -c 300000 /dev/zero | tr '\\0' x >&2", h.Collect);
+                Assert.Contains("SystemInfo.txt", ZipEntries());
+
+                Harness.WithPowerShell(null, h.Collect);
+                Assert.False(File.Exists(Path.Combine(Harness.Temp, "temp_get-wapasoko.ps1")));
             }
         }
 

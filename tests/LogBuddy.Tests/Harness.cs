@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -31,11 +32,12 @@ namespace LogBuddy.Tests
         readonly HashSet<Form> answered = new HashSet<Form>();
         readonly object oldFtpPath = Registry.GetValue(FtpKey, "InstallPath", null);
 
-        // ftpBuddyPath: the InstallPath put in the registry for this form ("" removes it)
-        public Harness(bool cancelLogin = false, string ftpBuddyPath = null)
+        // ftpBuddyPath: the InstallPath put in the registry for this form ("" removes it);
+        // workDir: the folder the program is started from (default: its install folder)
+        public Harness(bool cancelLogin = false, string ftpBuddyPath = null, string workDir = null)
         {
             this.cancelLogin = cancelLogin;
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            Environment.CurrentDirectory = workDir ?? AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             string path = Environment.GetEnvironmentVariable("PATH");
             if (!path.StartsWith(Stubs + ":")) Environment.SetEnvironmentVariable("PATH", Stubs + ":" + path);
@@ -120,6 +122,30 @@ namespace LogBuddy.Tests
             while (!run.IsCompleted && DateTime.Now < until) Pump(50);
             Assert.True(run.IsCompleted, "collect job did not finish");
             run.Wait();
+        }
+
+        // Runs the test with PATH holding, instead of the stand-ins, a powershell.exe running the
+        // given shell commands, or none at all when commands is null
+        public static void WithPowerShell(string commands, Action test)
+        {
+            string path = Environment.GetEnvironmentVariable("PATH");
+            string dir = Path.Combine(Path.GetTempPath(), "powershell-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            if (commands != null)
+            {
+                File.WriteAllText(Path.Combine(dir, "powershell.exe"), "#!/bin/sh\n" + commands + "\n");
+                Process.Start("chmod", "+x " + Path.Combine(dir, "powershell.exe")).WaitForExit();
+            }
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path.Replace(Stubs + ":", ""));
+            try
+            {
+                test();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(dir, true);
+            }
         }
 
         public string PowerShellRuns => File.Exists(PowerShellLog) ? File.ReadAllText(PowerShellLog) : "";

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -10,7 +11,8 @@ namespace LogBuddy.Tests
         [Fact]
         public void LoginOpensMainFormWithItsTabs()
         {
-            using (var h = new Harness())
+            // started from another folder than the install folder
+            using (var h = new Harness(workDir: Path.GetTempPath()))
             {
                 Assert.False(h.Form.IsDisposed);
                 Assert.Equal("LogBuddy - Beta", h.Form.Text);

@@ -33,6 +33,10 @@ namespace LogBuddy.Tests
                 Harness.Click(h.Toggle("Präsenz Probleme"));
                 Assert.Contains(Harness.FilledScript("Aktivieren-Präsenz_Probleme.ps1"), h.PowerShellRuns);
                 Assert.DoesNotContain("CTI", h.PowerShellRuns);
+
+                // without PowerShell the script with the credentials is removed all the same
+                Harness.WithPowerShell(null, () => Harness.Click(h.Toggle("Journal Probleme")));
+                Assert.False(File.Exists(tempScript.Replace("_0.", "_3.")));
             }
         }
 
