@@ -490,12 +490,11 @@ namespace LogBuddy
                 scriptContent = scriptContent.Replace("##XPUSER##", userName);
                 scriptContent = scriptContent.Replace("##XPPASS##", password);
 
-                // Determine the user's desktop folder:
-                // 1) Try: %USERPROFILE%\Desktop
-                string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                // Determine the user's desktop folder
+                string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                 // Each option writes to its own file name, tempScript_{index}.ps1, so two options
                 // never share a file. The file is removed again after the script exits or fails.
-                tempScriptPath = Path.Combine(userProfile, $"tempScript_{index}.ps1");
+                tempScriptPath = Path.Combine(desktopPath, $"tempScript_{index}.ps1");
 
                 File.WriteAllText(tempScriptPath, scriptContent);
 
@@ -1503,7 +1502,7 @@ namespace LogBuddy
                 "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
-        private void buttonCheckNetworkInterfaces_Click(object sender, EventArgs e)
+        private void StartWiresharkTraces(object sender, EventArgs e)
         {
             try
             {
@@ -1579,8 +1578,8 @@ namespace LogBuddy
                             string idxPart = raw.Substring(0, dot).Trim();
                             if (string.IsNullOrEmpty(idxPart)) continue;
 
-                            string displayName = ExtractFriendlyName(raw); // reuse existing helper
-                            interfaceDetails.Add((idxPart, raw.Trim(), displayName));
+                            string friendlyName = ExtractFriendlyName(raw);
+                            interfaceDetails.Add((idxPart, raw.Trim(), friendlyName));
                         }
                     }
                 }
@@ -2034,7 +2033,7 @@ namespace LogBuddy
             if (toggleWiresharkTraces != null && toggleWiresharkTraces.IsChecked)
             {
                 // Toggle ist AN: Wireshark-Traces aufrufen
-                buttonCheckNetworkInterfaces_Click(sender, EventArgs.Empty);
+                StartWiresharkTraces(sender, EventArgs.Empty);
             }
             else
             {
