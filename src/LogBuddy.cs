@@ -127,7 +127,7 @@ namespace LogBuddy
             CheckFtpBuddyInstallation();
         }
 
-        // Erweiterte Methode: Warten auf Dateistabilität durch Polling
+        // Warten auf Dateistabilität durch Polling
         private async Task<bool> WaitForFilesStableByPolling(int maxWaitSeconds = 15)
         {
             string tempDirectory = "C:\\temp";
@@ -448,7 +448,7 @@ namespace LogBuddy
                     }
                     break;
                 case CollectButtonVisualState.Loading:
-                    buttonCollectLogs.Enabled = false; // kein Hinweistext mehr, nur Spinner
+                    buttonCollectLogs.Enabled = false;
                     buttonCollectLogs.Text = "Sammeln...";
                     this.UseWaitCursor = true;
                     if (pictureCollectStatus != null)
@@ -814,7 +814,7 @@ namespace LogBuddy
                     System.IO.Directory.CreateDirectory(stagingDir);
                     debugLines.Add($"Staging-Verzeichnis erstellt: {stagingDir}");
 
-                    // Safety-Sicherung: Wireshark-Toggle ausschalten bevor Skript erstellen
+                    // Wireshark-Toggle ausschalten bevor Skript erstellen
                     this.Invoke(new MethodInvoker(() =>
                     {
                         wasWiresharkToggleActive = toggleWiresharkTraces != null && toggleWiresharkTraces.IsChecked;
@@ -824,7 +824,7 @@ namespace LogBuddy
                         }
                     }));
 
-                    // Wireshark-Traces stoppen falls aktiv (Safety-Action)
+                    // Wireshark-Traces stoppen falls aktiv
                     if (wasWiresharkToggleActive)
                     {
                         debugLines.Add($"Wireshark-Toggle war aktiv - starte Capture-Stopp und Datei-Sicherung");
@@ -1073,8 +1073,7 @@ namespace LogBuddy
         {
             WindowsIdentity identity = WindowsIdentity.GetCurrent();
             WindowsPrincipal principal = new WindowsPrincipal(identity);
-            var adminGroup = WindowsBuiltInRole.Administrator;
-            bool isAdmin = principal.IsInRole(adminGroup);
+            bool isAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
         }
 
         private void CheckFtpBuddyInstallation()
@@ -1229,7 +1228,7 @@ namespace LogBuddy
             toggleWiresharkTraces.CheckedChanged += toggleWiresharkTraces_CheckedChanged;
             tableLayoutPanel.Controls.Add(toggleWiresharkTraces, 1, rowCount);
 
-            // FlowLayoutPanel für Buttons + Spinner (keine Hinweistexte mehr)
+            // FlowLayoutPanel für Buttons + Spinner
             panelButtons = new FlowLayoutPanel
             {
                 Dock = DockStyle.Bottom,
